@@ -104,7 +104,7 @@ namespace MarketplaceHubClient
                 };
 
                 var btnRefresh = CreateStyledButton("Обновить список заказов", new Point(292, 6), new Size(210, 36), Color.FromArgb(99, 102, 241));
-                btnRefresh.Click += delegate { _ = RefreshHubDataAsync(); };
+                btnRefresh.Click += delegate { RefreshHubDataAsync(); };
 
                 ctlPanel.Controls.Add(btnFulfillSelected);
                 ctlPanel.Controls.Add(btnRefresh);
@@ -125,7 +125,7 @@ namespace MarketplaceHubClient
             {
                 var ctlPanel = new Panel { Dock = DockStyle.Top, Height = 48, BackColor = Color.FromArgb(16, 18, 28) };
                 var btnRefresh = CreateStyledButton("Обновить остатки склада", new Point(14, 6), new Size(205, 36), Color.FromArgb(16, 185, 129));
-                btnRefresh.Click += delegate { _ = RefreshHubDataAsync(); };
+                btnRefresh.Click += delegate { RefreshHubDataAsync(); };
 
                 var btnExport = CreateStyledButton("Экспорт склада (Код HUB-...)", new Point(227, 6), new Size(235, 36), Color.FromArgb(99, 102, 241));
                 btnExport.Click += delegate { ExportSuppliersOrWarehouseDialog(); };
@@ -227,7 +227,7 @@ namespace MarketplaceHubClient
                 var ctlPanel = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = Color.FromArgb(16, 18, 28) };
                 var lblQ = new Label { Text = "Ник / игра:", Font = new Font("Segoe UI", 12f, FontStyle.Bold, GraphicsUnit.Pixel), ForeColor = Color.FromArgb(199, 210, 254), Location = new Point(14, 15), Size = new Size(82, 22) };
                 _txtDonorQuery = new TextBox { Text = "steam", Location = new Point(98, 12), Size = new Size(210, 28), BackColor = Color.FromArgb(24, 27, 42), ForeColor = Color.White, Font = new Font("Segoe UI", 12.5f, FontStyle.Regular, GraphicsUnit.Pixel) };
-                _txtDonorQuery.KeyDown += delegate (object s, KeyEventArgs ke) { if (ke.KeyCode == Keys.Return) { ke.SuppressKeyPress = true; _ = RunDonorSearchAsync(); } };
+                _txtDonorQuery.KeyDown += delegate (object s, KeyEventArgs ke) { if (ke.KeyCode == Keys.Return) { ke.SuppressKeyPress = true; RunDonorSearchAsync(); } };
 
                 _cmbDonorPlatform = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(316, 11), Size = new Size(145, 28) };
                 SetupDarkOwnerDrawComboBox(_cmbDonorPlatform);
@@ -237,7 +237,7 @@ namespace MarketplaceHubClient
                 _cmbDonorPlatform.SelectedIndex = 0;
 
                 var btnSearch = CreateStyledButton("Найти продавцов и лоты", new Point(470, 8), new Size(205, 36), Color.FromArgb(99, 102, 241));
-                btnSearch.Click += delegate { _ = RunDonorSearchAsync(); };
+                btnSearch.Click += delegate { RunDonorSearchAsync(); };
 
                 var btnClone = CreateStyledButton("Скопировать выбранный лот в Витрину и Склад", new Point(683, 8), new Size(330, 36), Color.FromArgb(16, 185, 129));
                 btnClone.Click += delegate { CloneSelectedDonorLot(); };

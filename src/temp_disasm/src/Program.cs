@@ -15,7 +15,7 @@ internal static partial class Program
 {
 	internal sealed partial class MarketplaceHubDesktopForm : Form
 	{
-		internal sealed partial class ComboBoxHolder
+		internal sealed partial class j
 		{
 			public ComboBox cmb;
 
@@ -132,7 +132,7 @@ internal static partial class Program
 			{
 				try
 				{
-					string text = HttpGetJson(_activeBaseUrl + "/api/dashboard/state");
+					string text = HttpGetJson(_activeBaseUrl + "/api/dashboard/state") ?? throw new WebException("Hub is offline");
 					if (!string.IsNullOrEmpty(text))
 					{
 						Dictionary<string, object> state = _json.Deserialize<Dictionary<string, object>>(text);

@@ -195,6 +195,7 @@ namespace MarketplaceHubClient {
             }
 
             private void AppendEventLog(string msg) {
+                Console.WriteLine("[MarketplaceHub_Client] " + msg);
             }
 
             private static string HttpPostJson(string targetUrl, string jsonBody) {
