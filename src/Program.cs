@@ -48,7 +48,7 @@ namespace MarketplaceHubClient
             // Legacy "0.x.y" / alpha versions are ranked above the old 6.1 line.
             if (major == 0 && (minor > 0 || patch > 0 || core.Contains("a")))
             {
-                return new[] { 6, 2, 100 + minor * 10 + patch, build };
+                return new[] { 6, 2, 100 + minor * 100 + patch, build };
             }
             return new[] { major, minor, patch, build };
         }

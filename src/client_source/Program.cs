@@ -553,6 +553,7 @@ namespace MarketplaceHubClient
         {
             string outWorkDir = exeDir;
             string outPyExe = null;
+            ManualResetEvent bootstrapDone = new ManualResetEvent(false);
 
             using (Form form = new Form())
             {
@@ -643,9 +644,13 @@ namespace MarketplaceHubClient
                             updateStatus("Запуск локального сервера http://127.0.0.1:8080 ...");
                             Thread.Sleep(250);
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            Console.Error.WriteLine("[MarketplaceHub_Client] Setup failed: " + ex.Message);
+                        }
                         finally
                         {
+                            bootstrapDone.Set();
                             try
                             {
                                 if (form.IsHandleCreated && !form.IsDisposed)
@@ -659,6 +664,7 @@ namespace MarketplaceHubClient
                 };
 
                 Application.Run(form);
+                bootstrapDone.WaitOne();
             }
 
             resolvedWorkDir = outWorkDir;

@@ -130,6 +130,15 @@ namespace MarketplaceHubClient.Tests
                 s.WaitFor(() => s.Field<Button>("_btnOtaUpdate").Text == "Повторить установку обновления", "the retry text");
                 Assert.True(s.Ui(() => s.Field<Panel>("_pnlOtaLock").Visible));
                 Assert.False(File.Exists(Path.Combine(s.Dir, ".ota_applied.json")));
+
+                // The server withdraws the update, then announces a newer one: the modal shows the newer one.
+                string state = Path.Combine(s.Dir, "hub_state.json");
+                File.WriteAllText(state, File.ReadAllText(state).Replace("\"0.1.7\"", "\"0.1.6a\""));
+                s.WaitFor(() => !s.Field<Panel>("_pnlOtaLock").Visible, "the lock to lift");
+                File.WriteAllText(state, File.ReadAllText(state).Replace("\"0.1.6a\"", "\"0.1.8\"").Replace("Новая выдача ключей", "Вторая выдача"));
+                s.WaitFor(() => s.Field<Panel>("_pnlOtaLock").Visible, "the second lock");
+                Assert.Equal(new[] { "Доступна новая версия Marketplace Automation Hub v0.1.8", "Скачать и установить обязательное обновление v0.1.8" }, s.Ui(() => new[] { s.Field<Label>("_lblOtaTitle").Text, s.Field<Button>("_btnOtaUpdate").Text }));
+                Assert.EndsWith("Вторая выдача", s.Ui(() => s.Field<Label>("_lblOtaDesc").Text));
             }
         }
 

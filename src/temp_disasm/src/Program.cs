@@ -44,6 +44,7 @@ internal static partial class Program
 					}
 					Invoke(new Action(delegate
 					{
+						bool filled = false;
 						if (dictionary2 != null)
 						{
 							string str = GetStr(dictionary2, "FUNPAY_GOLDEN_KEY", "");
@@ -52,33 +53,42 @@ internal static partial class Program
 							if (!string.IsNullOrEmpty(str) && !str.Contains("..."))
 							{
 								_txtEnvFpKey.Text = str;
+								filled = true;
 							}
 							if (!string.IsNullOrEmpty(str2) && !str2.Contains("..."))
 							{
 								_txtEnvFpUa.Text = str2;
+								filled = true;
 							}
 							if (!string.IsNullOrEmpty(str3) && !str3.Contains("..."))
 							{
 								_txtEnvGgKey.Text = str3;
+								filled = true;
 							}
 						}
 						if (_lblEnvSaveStatus != null)
 						{
-							_lblEnvSaveStatus.Text = "Ключи сессии успешно извлечены из cURL! Нажмите «Сохранить настройки .env».";
+							_lblEnvSaveStatus.Text = filled ? "Ключи сессии успешно извлечены из cURL! Нажмите «Сохранить настройки .env»." : "В команде cURL не найдено ключей сессии FunPay / GGSell.";
 						}
-						AppendEventLog("[OK] Ключи сессии извлечены из браузерной команды cURL.");
+						AppendEventLog(filled ? "[OK] Ключи сессии извлечены из браузерной команды cURL." : "[WARN] В браузерной команде cURL не найдено ключей сессии.");
 					}));
 				}
 				catch (Exception ex)
 				{
 					Exception ex2 = ex;
-					Invoke(new Action(delegate
+					try
 					{
-						if (_lblEnvSaveStatus != null)
+						Invoke(new Action(delegate
 						{
-							_lblEnvSaveStatus.Text = "Ошибка разбора cURL: " + ex2.Message;
-						}
-					}));
+							if (_lblEnvSaveStatus != null)
+							{
+								_lblEnvSaveStatus.Text = "Ошибка разбора cURL: " + ex2.Message;
+							}
+						}));
+					}
+					catch
+					{
+					}
 				}
 			});
 		}
@@ -162,7 +172,13 @@ internal static partial class Program
 							_lblConnBadge.ForeColor = Color.FromArgb(248, 113, 113);
 						};
 					}
-					Invoke(action2);
+					try
+					{
+						Invoke(action2);
+					}
+					catch
+					{
+					}
 				}
 			});
 		}
@@ -554,8 +570,7 @@ internal static partial class Program
 				string text3 = GetStr(_selectedChat, "chat_id");
 				string text4 = GetStr(_selectedChat, "buyer_username", GetStr(_selectedChat, "name"));
 				string text5 = GetStr(_selectedChat, "invoice_id");
-				string text6 = text.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
-				string body = "{\"platform\":\"" + text2 + "\",\"chat_id\":\"" + text3 + "\",\"buyer_username\":\"" + text4 + "\",\"invoice_id\":\"" + text5 + "\",\"text\":\"" + text6 + "\"}";
+				string body = _json.Serialize(new Dictionary<string, object> { ["platform"] = text2, ["chat_id"] = text3, ["buyer_username"] = text4, ["invoice_id"] = text5, ["text"] = text });
 				TriggerApiPostAsync("/api/public/mobile/chats/send", body, "Ответ отправлен покупателю " + text4);
 				OnChatSelected(this, EventArgs.Empty);
 			}

@@ -104,35 +104,36 @@ namespace MarketplaceHubClient {
                     _pnlOtaLock = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(245, 9, 10, 15), Visible = false };
                     Panel pnlBox = new Panel { Size = new Size(640, 320), BackColor = Color.FromArgb(20, 22, 34), BorderStyle = BorderStyle.FixedSingle };
                     Label badge = new Label { Text = "КРИТИЧЕСКОЕ ОБЯЗАТЕЛЬНОЕ ОБНОВЛЕНИЕ", Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(248, 113, 113), BackColor = Color.FromArgb(45, 20, 25), TextAlign = ContentAlignment.MiddleCenter, Location = new Point(24, 20), Size = new Size(330, 28) };
-                    _lblOtaTitle = new Label { Text = "Доступна новая версия Marketplace Automation Hub v" + version, Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.White, Location = new Point(24, 58), Size = new Size(590, 28) };
-                    _lblOtaDesc = new Label { Text = "Для продолжения работы в соответствии со стандартами безопасности FunPay и GGSell требуется применить обновление.\n\n" + changelog, Font = new Font("Segoe UI", 9.5f), ForeColor = Color.FromArgb(203, 213, 225), Location = new Point(24, 94), Size = new Size(590, 130) };
+                    _lblOtaTitle = new Label { Font = new Font("Segoe UI", 12f, FontStyle.Bold), ForeColor = Color.White, Location = new Point(24, 58), Size = new Size(590, 28) };
+                    _lblOtaDesc = new Label { Font = new Font("Segoe UI", 9.5f), ForeColor = Color.FromArgb(203, 213, 225), Location = new Point(24, 94), Size = new Size(590, 130) };
 
-                    _btnOtaUpdate = new Button { Text = "Скачать и установить обязательное обновление v" + version, Location = new Point(24, 240), Size = new Size(590, 48), BackColor = Color.FromArgb(99, 102, 241), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11f, FontStyle.Bold), Cursor = Cursors.Hand };
+                    _btnOtaUpdate = new Button { Location = new Point(24, 240), Size = new Size(590, 48), BackColor = Color.FromArgb(99, 102, 241), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 11f, FontStyle.Bold), Cursor = Cursors.Hand };
                     _btnOtaUpdate.FlatAppearance.BorderColor = Color.FromArgb(129, 140, 248);
                     _btnOtaUpdate.Click += (s, e) => {
+                        string target = (string)_btnOtaUpdate.Tag;
                         _btnOtaUpdate.Enabled = false;
                         _btnOtaUpdate.Text = "Скачивание и применение обновления...";
                         ThreadPool.QueueUserWorkItem(delegate (object st) {
                             try {
                                 string wd = _workDir;
-                                try { HttpPostJson(_activeBaseUrl + "/api/dashboard/ota/apply", "{\"target_version\":\"" + version + "\"}"); } catch { }
+                                try { HttpPostJson(_activeBaseUrl + "/api/dashboard/ota/apply", "{\"target_version\":\"" + target + "\"}"); } catch { }
                                 Action<string> logFn = delegate (string m) {
                                     AppendEventLog("[OTA] " + m);
                                 };
                                 Program.TryAutoUpdateFromServer(wd, logFn);
-                                _lastAppliedOtaVer = version;
+                                _lastAppliedOtaVer = target;
                                 this.Invoke(new Action(delegate () {
                                     _isOtaLockActive = false; if (_pnlOtaLock != null) _pnlOtaLock.Visible = false;
                                     _btnOtaUpdate.Enabled = true;
-                                    AppendEventLog("[OK] Обновление v" + version + " успешно установлено.");
+                                    AppendEventLog("[OK] Обновление v" + target + " успешно установлено.");
                                     RefreshHubDataAsync();
                                 }));
                             } catch (Exception ex) {
-                                this.Invoke(new Action(delegate () {
+                                try { this.Invoke(new Action(delegate () {
                                     _btnOtaUpdate.Enabled = true;
                                     _btnOtaUpdate.Text = "Повторить установку обновления";
                                     MessageBox.Show("Ошибка OTA обновления: " + ex.Message, "Ошибка обновления", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                                }));
+                                })); } catch { }
                             }
                         });
                     };
@@ -140,6 +141,9 @@ namespace MarketplaceHubClient {
                     pnlBox.Controls.Add(badge); pnlBox.Controls.Add(_lblOtaTitle); pnlBox.Controls.Add(_lblOtaDesc); pnlBox.Controls.Add(_btnOtaUpdate);
                     _pnlOtaLock.Controls.Add(pnlBox); this.Controls.Add(_pnlOtaLock);
                 }
+                _lblOtaTitle.Text = "Доступна новая версия Marketplace Automation Hub v" + version;
+                _lblOtaDesc.Text = "Для продолжения работы в соответствии со стандартами безопасности FunPay и GGSell требуется применить обновление.\n\n" + changelog;
+                _btnOtaUpdate.Text = "Скачать и установить обязательное обновление v" + version; _btnOtaUpdate.Tag = version;
                 _pnlOtaLock.Visible = true;
                 _pnlOtaLock.BringToFront();
                 OnDesktopFormResize(null, null);
@@ -232,9 +236,10 @@ namespace MarketplaceHubClient {
                         string shareCode = GetStr(resp, "share_code", "");
                         this.Invoke(new Action(delegate () {
                             if (!string.IsNullOrEmpty(shareCode)) {
-                                try { Clipboard.SetText(shareCode); } catch { }
-                                AppendEventLog("[OK] Код экспорта поставщиков и склада скопирован в буфер обмена (" + shareCode.Length + " симв.)");
-                                MessageBox.Show("Код экспорта поставщиков и единого склада сформирован и УЖЕ скопирован в буфер обмена (Ctrl+V):\r\n\r\n" + (shareCode.Length > 260 ? shareCode.Substring(0, 260) + "..." : shareCode), "Экспорт поставщиков и склада (HUB-...)", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                bool copied = false;
+                                try { Clipboard.SetText(shareCode); copied = true; } catch { }
+                                AppendEventLog(copied ? "[OK] Код экспорта поставщиков и склада скопирован в буфер обмена (" + shareCode.Length + " симв.)" : "[WARN] Код экспорта сформирован, но буфер обмена занят другим приложением.");
+                                MessageBox.Show((copied ? "Код экспорта поставщиков и единого склада сформирован и УЖЕ скопирован в буфер обмена (Ctrl+V):" : "Код экспорта сформирован, но НЕ скопирован: буфер обмена занят другим приложением. Повторите экспорт.") + "\r\n\r\n" + (shareCode.Length > 260 ? shareCode.Substring(0, 260) + "..." : shareCode), "Экспорт поставщиков и склада (HUB-...)", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             } else AppendEventLog("[WARN] Сервер вернул пустой код экспорта.");
                         }));
                     } catch (Exception ex) { AppendEventLog("[ERR] Ошибка экспорта: " + ex.Message); }
@@ -261,8 +266,7 @@ namespace MarketplaceHubClient {
                     Button bOk = CreateStyledButton("Импортировать в магазин", new Point(16, 140), new Size(240, 38), Color.FromArgb(16, 185, 129));
                     bOk.Click += (s, e) => {
                         string code = (tb.Text ?? "").Trim(); if (string.IsNullOrEmpty(code)) return;
-                        string safeCode = code.Replace("\\", "\\\\").Replace("\"", "\\\"");
-                        TriggerApiPostAsync("/api/dashboard/suppliers/share/import", "{\"share_code\":\"" + safeCode + "\"}", "Код поставщика/склада успешно импортирован");
+                        TriggerApiPostAsync("/api/dashboard/suppliers/share/import", _json.Serialize(new Dictionary<string, object> { { "share_code", code } }), "Код поставщика/склада успешно импортирован");
                         dlg.DialogResult = DialogResult.OK; dlg.Close();
                     };
                     Button bCancel = CreateStyledButton("Отмена", new Point(268, 140), new Size(120, 38), Color.FromArgb(34, 38, 58));
