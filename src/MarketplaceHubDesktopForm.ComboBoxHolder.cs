@@ -8,9 +8,11 @@ namespace MarketplaceHubClient
     {
         internal sealed partial class MarketplaceHubDesktopForm : Form
         {
-            internal sealed partial class j
+            internal sealed partial class ComboBoxHolder
             {
-                public void cu(object? sender, DrawItemEventArgs e)
+                public ComboBox cmb;
+
+                public void DrawItem(object sender, DrawItemEventArgs e)
                 {
                     if (e.Index < 0 || e.Index >= cmb.Items.Count) return;
                     bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;

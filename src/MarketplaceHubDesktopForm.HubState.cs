@@ -15,11 +15,6 @@ internal static partial class Program
 {
 	internal sealed partial class MarketplaceHubDesktopForm : Form
 	{
-		internal sealed partial class j
-		{
-			public ComboBox cmb;
-
-		}
 		private void ParseBrowserCurlInDesktop()
 		{
 			string raw = (_txtBrowserCurlRaw != null ? _txtBrowserCurlRaw.Text : "").Trim();
