@@ -178,7 +178,7 @@ internal static partial class Program
 			});
 		}
 
-		private static string? HttpGetJson(string url)
+		private static string HttpGetJson(string url)
 		{
 			try
 			{
@@ -195,7 +195,7 @@ internal static partial class Program
 			}
 		}
 
-		private static object[] AsObjectArray(object? val)
+		private static object[] AsObjectArray(object val)
 		{
 			if (val == null)
 			{
@@ -221,7 +221,7 @@ internal static partial class Program
 			return new object[0];
 		}
 
-		private static string GetStr(Dictionary<string, object?>? d, string key, string defVal = "")
+		private static string GetStr(Dictionary<string, object> d, string key, string defVal = "")
 		{
 			if (d == null || !d.ContainsKey(key) || d[key] == null)
 			{
@@ -230,7 +230,7 @@ internal static partial class Program
 			return Convert.ToString(d[key]);
 		}
 
-		private static double GetNum(Dictionary<string, object?>? d, string key)
+		private static double GetNum(Dictionary<string, object> d, string key)
 		{
 			if (d == null || !d.ContainsKey(key) || d[key] == null)
 			{
@@ -242,22 +242,22 @@ internal static partial class Program
 			}
 			catch
 			{
-				string s = Convert.ToString(d[key], CultureInfo.InvariantCulture)!.Replace(',', '.');
+				string s = Convert.ToString(d[key], CultureInfo.InvariantCulture).Replace(',', '.');
 				double result;
 				return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out result) ? result : 0.0;
 			}
 		}
 
-		private void ApplyStateToUi(Dictionary<string, object?> st)
+		private void ApplyStateToUi(Dictionary<string, object> st)
 		{
 			try
 			{
-				Dictionary<string, object?> dictionary = (st.ContainsKey("metrics") ? (st["metrics"] as Dictionary<string, object?>) : null);
-				Dictionary<string, object?> dictionary2 = (st.ContainsKey("connections") ? (st["connections"] as Dictionary<string, object?>) : null);
-				Dictionary<string, object?> dictionary3 = (st.ContainsKey("live_lots") ? (st["live_lots"] as Dictionary<string, object?>) : null);
+				Dictionary<string, object> dictionary = (st.ContainsKey("metrics") ? (st["metrics"] as Dictionary<string, object>) : null);
+				Dictionary<string, object> dictionary2 = (st.ContainsKey("connections") ? (st["connections"] as Dictionary<string, object>) : null);
+				Dictionary<string, object> dictionary3 = (st.ContainsKey("live_lots") ? (st["live_lots"] as Dictionary<string, object>) : null);
 				object[] array = ((dictionary3 != null && dictionary3.ContainsKey("funpay")) ? AsObjectArray(dictionary3["funpay"]) : new object[0]);
 				object[] array2 = ((dictionary3 != null && dictionary3.ContainsKey("ggsell")) ? AsObjectArray(dictionary3["ggsell"]) : new object[0]);
-				Dictionary<string, object?> dictionary4 = (st.ContainsKey("warehouse") ? (st["warehouse"] as Dictionary<string, object?>) : null);
+				Dictionary<string, object> dictionary4 = (st.ContainsKey("warehouse") ? (st["warehouse"] as Dictionary<string, object>) : null);
 				object[] array3 = ((dictionary4 != null && dictionary4.ContainsKey("items")) ? AsObjectArray(dictionary4["items"]) : new object[0]);
 				object[] array4 = (st.ContainsKey("plugins") ? AsObjectArray(st["plugins"]) : new object[0]);
 				object[] array5 = (st.ContainsKey("orders") ? AsObjectArray(st["orders"]) : new object[0]);
@@ -485,7 +485,7 @@ internal static partial class Program
 			}
 		}
 
-		private void OnChatSelected(object? sender, EventArgs e)
+		private void OnChatSelected(object sender, EventArgs e)
 		{
 			try
 			{
@@ -571,7 +571,7 @@ internal static partial class Program
 			}
 		}
 
-		private void OnDesktopFormClosing(object? sender, FormClosingEventArgs e)
+		private void OnDesktopFormClosing(object sender, FormClosingEventArgs e)
 		{
 			try
 			{
@@ -589,12 +589,12 @@ internal static partial class Program
 			}
 		}
 
-		private void OnPollTimerTick(object? sender, EventArgs e)
+		private void OnPollTimerTick(object sender, EventArgs e)
 		{
 			RefreshHubDataAsync();
 		}
 
-		private void OnDesktopFormShown(object? sender, EventArgs e)
+		private void OnDesktopFormShown(object sender, EventArgs e)
 		{
 			RefreshHubDataAsync();
 			_pollTimer.Start();
