@@ -30,34 +30,34 @@ internal static partial class Program
 			{
 				try
 				{
-					string raw2 = HttpPostJson(_activeBaseUrl.TrimEnd('/') + "/api/dashboard/env/parse-browser", _json.Serialize(new Dictionary<string, object> { ["raw_input"] = raw }));
-					Dictionary<string, object> dictionary = _json.Deserialize<Dictionary<string, object>>(raw2 ?? "{}");
-					Dictionary<string, object> dictionary2 = ((dictionary != null && dictionary.ContainsKey("extracted_values")) ? (dictionary["extracted_values"] as Dictionary<string, object>) : null);
-					if (dictionary2 == null && dictionary != null && dictionary.ContainsKey("extracted_preview"))
+					string responseJson = HttpPostJson(_activeBaseUrl.TrimEnd('/') + "/api/dashboard/env/parse-browser", _json.Serialize(new Dictionary<string, object> { ["raw_input"] = raw }));
+					Dictionary<string, object> response = _json.Deserialize<Dictionary<string, object>>(responseJson ?? "{}");
+					Dictionary<string, object> extracted = ((response != null && response.ContainsKey("extracted_values")) ? (response["extracted_values"] as Dictionary<string, object>) : null);
+					if (extracted == null && response != null && response.ContainsKey("extracted_preview"))
 					{
-						dictionary2 = dictionary["extracted_preview"] as Dictionary<string, object>;
+						extracted = response["extracted_preview"] as Dictionary<string, object>;
 					}
 					Invoke(new Action(delegate
 					{
 						bool filled = false;
-						if (dictionary2 != null)
+						if (extracted != null)
 						{
-							string str = GetStr(dictionary2, "FUNPAY_GOLDEN_KEY", "");
-							string str2 = GetStr(dictionary2, "FUNPAY_USER_AGENT", "");
-							string str3 = GetStr(dictionary2, "GGSELL_API_KEY", "");
-							if (!string.IsNullOrEmpty(str) && !str.Contains("..."))
+							string goldenKey = GetStr(extracted, "FUNPAY_GOLDEN_KEY", "");
+							string userAgent = GetStr(extracted, "FUNPAY_USER_AGENT", "");
+							string ggsellKey = GetStr(extracted, "GGSELL_API_KEY", "");
+							if (!string.IsNullOrEmpty(goldenKey) && !goldenKey.Contains("..."))
 							{
-								_txtEnvFpKey.Text = str;
+								_txtEnvFpKey.Text = goldenKey;
 								filled = true;
 							}
-							if (!string.IsNullOrEmpty(str2) && !str2.Contains("..."))
+							if (!string.IsNullOrEmpty(userAgent) && !userAgent.Contains("..."))
 							{
-								_txtEnvFpUa.Text = str2;
+								_txtEnvFpUa.Text = userAgent;
 								filled = true;
 							}
-							if (!string.IsNullOrEmpty(str3) && !str3.Contains("..."))
+							if (!string.IsNullOrEmpty(ggsellKey) && !ggsellKey.Contains("..."))
 							{
-								_txtEnvGgKey.Text = str3;
+								_txtEnvGgKey.Text = ggsellKey;
 								filled = true;
 							}
 						}
@@ -70,14 +70,13 @@ internal static partial class Program
 				}
 				catch (Exception ex)
 				{
-					Exception ex2 = ex;
 					try
 					{
 						Invoke(new Action(delegate
 						{
 							if (_lblEnvSaveStatus != null)
 							{
-								_lblEnvSaveStatus.Text = "Ошибка разбора cURL: " + ex2.Message;
+								_lblEnvSaveStatus.Text = "Ошибка разбора cURL: " + ex.Message;
 							}
 						}));
 					}
@@ -90,36 +89,36 @@ internal static partial class Program
 
 		private void SaveDesktopEnvSettings()
 		{
-			Dictionary<string, object> dictionary = new Dictionary<string, object>();
+			Dictionary<string, object> updates = new Dictionary<string, object>();
 			if (_txtEnvFpKey != null && !string.IsNullOrWhiteSpace(_txtEnvFpKey.Text) && !_txtEnvFpKey.Text.Contains("..."))
 			{
-				dictionary["FUNPAY_GOLDEN_KEY"] = _txtEnvFpKey.Text.Trim();
+				updates["FUNPAY_GOLDEN_KEY"] = _txtEnvFpKey.Text.Trim();
 			}
 			if (_txtEnvFpUa != null && !string.IsNullOrWhiteSpace(_txtEnvFpUa.Text))
 			{
-				dictionary["FUNPAY_USER_AGENT"] = _txtEnvFpUa.Text.Trim();
+				updates["FUNPAY_USER_AGENT"] = _txtEnvFpUa.Text.Trim();
 			}
 			if (_txtEnvGgKey != null && !string.IsNullOrWhiteSpace(_txtEnvGgKey.Text) && !_txtEnvGgKey.Text.Contains("..."))
 			{
-				dictionary["GGSELL_API_KEY"] = _txtEnvGgKey.Text.Trim();
+				updates["GGSELL_API_KEY"] = _txtEnvGgKey.Text.Trim();
 			}
 			if (_txtEnvGgSellerId != null && !string.IsNullOrWhiteSpace(_txtEnvGgSellerId.Text))
 			{
-				dictionary["GGSELL_SELLER_ID"] = _txtEnvGgSellerId.Text.Trim();
+				updates["GGSELL_SELLER_ID"] = _txtEnvGgSellerId.Text.Trim();
 			}
 			if (_txtEnvFpFee != null && !string.IsNullOrWhiteSpace(_txtEnvFpFee.Text))
 			{
-				dictionary["FUNPAY_FEE_FRACTION"] = _txtEnvFpFee.Text.Trim();
+				updates["FUNPAY_FEE_FRACTION"] = _txtEnvFpFee.Text.Trim();
 			}
 			if (_txtEnvGgFee != null && !string.IsNullOrWhiteSpace(_txtEnvGgFee.Text))
 			{
-				dictionary["GGSELL_FEE_FRACTION"] = _txtEnvGgFee.Text.Trim();
+				updates["GGSELL_FEE_FRACTION"] = _txtEnvGgFee.Text.Trim();
 			}
 			if (_chkEnvAutoRaise != null)
 			{
-				dictionary["FUNPAY_AUTO_RAISE_ENABLED"] = (_chkEnvAutoRaise.Checked ? "true" : "false");
+				updates["FUNPAY_AUTO_RAISE_ENABLED"] = (_chkEnvAutoRaise.Checked ? "true" : "false");
 			}
-			string body = _json.Serialize(new Dictionary<string, object> { ["updates"] = dictionary });
+			string body = _json.Serialize(new Dictionary<string, object> { ["updates"] = updates });
 			if (_lblEnvSaveStatus != null)
 			{
 				_lblEnvSaveStatus.Text = "Сохранение настроек .env и переподключение контуров...";
@@ -137,39 +136,29 @@ internal static partial class Program
 			{
 				try
 				{
-					string text = HttpGetJson(_activeBaseUrl + "/api/dashboard/state") ?? throw new WebException("Hub is offline");
-					if (!string.IsNullOrEmpty(text))
+					string stateJson = HttpGetJson(_activeBaseUrl + "/api/dashboard/state") ?? throw new WebException("Hub is offline");
+					if (!string.IsNullOrEmpty(stateJson))
 					{
-						Dictionary<string, object> state = _json.Deserialize<Dictionary<string, object>>(text);
+						Dictionary<string, object> state = _json.Deserialize<Dictionary<string, object>>(stateJson);
 						if (state != null)
 						{
-							Action action = null;
-							if (action == null)
+							Invoke(new Action(delegate
 							{
-								action = delegate
-								{
-									ApplyStateToUi(state);
-								};
-							}
-							Invoke(action);
+								ApplyStateToUi(state);
+							}));
 						}
 					}
 				}
 				catch
 				{
-					Action action2 = null;
-					if (action2 == null)
+					try
 					{
-						action2 = delegate
+						Invoke(new Action(delegate
 						{
 							_lblConnBadge.Text = "ОФФЛАЙН • ОШИБКА";
 							_lblConnBadge.BackColor = Color.FromArgb(60, 20, 25);
 							_lblConnBadge.ForeColor = Color.FromArgb(248, 113, 113);
-						};
-					}
-					try
-					{
-						Invoke(action2);
+						}));
 					}
 					catch
 					{
@@ -182,12 +171,12 @@ internal static partial class Program
 		{
 			try
 			{
-				HttpWebRequest obj = (HttpWebRequest)WebRequest.Create(url);
-				obj.Method = "GET";
-				obj.Timeout = 8000;
-				using HttpWebResponse httpWebResponse = (HttpWebResponse)obj.GetResponse();
-				using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
-				return streamReader.ReadToEnd();
+				HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+				request.Method = "GET";
+				request.Timeout = 8000;
+				using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+				using StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+				return reader.ReadToEnd();
 			}
 			catch
 			{
@@ -214,9 +203,9 @@ internal static partial class Program
 			ICollection collection = val as ICollection;
 			if (collection != null)
 			{
-				object[] array2 = new object[collection.Count];
-				collection.CopyTo(array2, 0);
-				return array2;
+				object[] copy = new object[collection.Count];
+				collection.CopyTo(copy, 0);
+				return copy;
 			}
 			return new object[0];
 		}
@@ -252,66 +241,64 @@ internal static partial class Program
 		{
 			try
 			{
-				Dictionary<string, object> dictionary = (st.ContainsKey("metrics") ? (st["metrics"] as Dictionary<string, object>) : null);
-				Dictionary<string, object> dictionary2 = (st.ContainsKey("connections") ? (st["connections"] as Dictionary<string, object>) : null);
-				Dictionary<string, object> dictionary3 = (st.ContainsKey("live_lots") ? (st["live_lots"] as Dictionary<string, object>) : null);
-				object[] array = ((dictionary3 != null && dictionary3.ContainsKey("funpay")) ? AsObjectArray(dictionary3["funpay"]) : new object[0]);
-				object[] array2 = ((dictionary3 != null && dictionary3.ContainsKey("ggsell")) ? AsObjectArray(dictionary3["ggsell"]) : new object[0]);
-				Dictionary<string, object> dictionary4 = (st.ContainsKey("warehouse") ? (st["warehouse"] as Dictionary<string, object>) : null);
-				object[] array3 = ((dictionary4 != null && dictionary4.ContainsKey("items")) ? AsObjectArray(dictionary4["items"]) : new object[0]);
-				object[] array4 = (st.ContainsKey("plugins") ? AsObjectArray(st["plugins"]) : new object[0]);
-				object[] array5 = (st.ContainsKey("orders") ? AsObjectArray(st["orders"]) : new object[0]);
-				object[] array6 = (st.ContainsKey("live_chats") ? AsObjectArray(st["live_chats"]) : new object[0]);
-				int num = array.Length;
-				int num2 = array2.Length;
-				int num3 = array3.Length;
-				int num4 = ((array4.Length > 0) ? array4.Length : 60);
-				double num5 = GetNum(dictionary, "live_net_profit_rub");
-				double num6 = GetNum(dictionary, "live_gross_revenue_rub");
-				double num7 = GetNum(dictionary, "live_local_stock_total_keys");
-				_chartGrossRub = num6;
-				_chartNetProfitRub = num5;
-				_chartLotsCount = num + num2;
-				_chartWhSkuCount = num3;
-				_chartOrdersCount = array5.Length;
+				Dictionary<string, object> metrics = (st.ContainsKey("metrics") ? (st["metrics"] as Dictionary<string, object>) : null);
+				Dictionary<string, object> connections = (st.ContainsKey("connections") ? (st["connections"] as Dictionary<string, object>) : null);
+				Dictionary<string, object> liveLots = (st.ContainsKey("live_lots") ? (st["live_lots"] as Dictionary<string, object>) : null);
+				object[] funpayLots = ((liveLots != null && liveLots.ContainsKey("funpay")) ? AsObjectArray(liveLots["funpay"]) : new object[0]);
+				object[] ggsellLots = ((liveLots != null && liveLots.ContainsKey("ggsell")) ? AsObjectArray(liveLots["ggsell"]) : new object[0]);
+				Dictionary<string, object> warehouse = (st.ContainsKey("warehouse") ? (st["warehouse"] as Dictionary<string, object>) : null);
+				object[] warehouseItems = ((warehouse != null && warehouse.ContainsKey("items")) ? AsObjectArray(warehouse["items"]) : new object[0]);
+				object[] plugins = (st.ContainsKey("plugins") ? AsObjectArray(st["plugins"]) : new object[0]);
+				object[] orders = (st.ContainsKey("orders") ? AsObjectArray(st["orders"]) : new object[0]);
+				object[] chats = (st.ContainsKey("live_chats") ? AsObjectArray(st["live_chats"]) : new object[0]);
+				int funpayCount = funpayLots.Length;
+				int ggsellCount = ggsellLots.Length;
+				int skuCount = warehouseItems.Length;
+				int pluginCount = ((plugins.Length > 0) ? plugins.Length : 60);
+				double netProfit = GetNum(metrics, "live_net_profit_rub");
+				double grossRevenue = GetNum(metrics, "live_gross_revenue_rub");
+				double localKeys = GetNum(metrics, "live_local_stock_total_keys");
+				_chartGrossRub = grossRevenue;
+				_chartNetProfitRub = netProfit;
+				_chartLotsCount = funpayCount + ggsellCount;
+				_chartWhSkuCount = skuCount;
+				_chartOrdersCount = orders.Length;
 				if (_pnlRevenueChart != null)
 				{
 					_pnlRevenueChart.Invalidate();
 				}
-				_lblConnBadge.Text = "ОНЛАЙН • ЛОТОВ: " + (num + num2);
+				_lblConnBadge.Text = "ОНЛАЙН • ЛОТОВ: " + (funpayCount + ggsellCount);
 				_lblConnBadge.BackColor = Color.FromArgb(16, 48, 40);
 				_lblConnBadge.ForeColor = Color.FromArgb(110, 231, 183);
-				_valProfit.Text = num5.ToString("0", CultureInfo.InvariantCulture) + " ₽";
-				_subProfit.Text = "Оборот продаж: " + num6.ToString("0", CultureInfo.InvariantCulture) + " ₽";
-				_valLots.Text = num + num2 + " активных лотов";
-				_subLots.Text = "FunPay: " + num + " • GGSell: " + num2;
-				_valPlugins.Text = num4 + " модулей";
+				_valProfit.Text = netProfit.ToString("0", CultureInfo.InvariantCulture) + " ₽";
+				_subProfit.Text = "Оборот продаж: " + grossRevenue.ToString("0", CultureInfo.InvariantCulture) + " ₽";
+				_valLots.Text = funpayCount + ggsellCount + " активных лотов";
+				_subLots.Text = "FunPay: " + funpayCount + " • GGSell: " + ggsellCount;
+				_valPlugins.Text = pluginCount + " модулей";
 				_subPlugins.Text = "Защищенный контейнер активен";
-				bool flag = dictionary2 != null && dictionary2.ContainsKey("funpay_connected") && Convert.ToBoolean(dictionary2["funpay_connected"]);
-				bool flag2 = dictionary2 != null && dictionary2.ContainsKey("ggsell_connected") && Convert.ToBoolean(dictionary2["ggsell_connected"]);
-				_valFunPay.Text = (flag ? GetStr(dictionary2, "funpay_user", "Онлайн") : ((num > 0) ? ("Лотов: " + num) : "Готов к входу"));
-				_subFunPay.Text = "Живых лотов на витрине: " + num;
-				_valGGSell.Text = (flag2 ? ("ID " + GetStr(dictionary2, "ggsell_seller_id", "Онлайн")) : ((num2 > 0) ? ("Офферов: " + num2) : "Готов к входу"));
-				_subGGSell.Text = "Живых офферов GGSell: " + num2;
-				_valWarehouse.Text = num3 + " SKU";
-				_subWarehouse.Text = "Локальных ключей: " + num7.ToString("0", CultureInfo.InvariantCulture) + " шт.";
+				bool funpayConnected = connections != null && connections.ContainsKey("funpay_connected") && Convert.ToBoolean(connections["funpay_connected"]);
+				bool ggsellConnected = connections != null && connections.ContainsKey("ggsell_connected") && Convert.ToBoolean(connections["ggsell_connected"]);
+				_valFunPay.Text = (funpayConnected ? GetStr(connections, "funpay_user", "Онлайн") : ((funpayCount > 0) ? ("Лотов: " + funpayCount) : "Готов к входу"));
+				_subFunPay.Text = "Живых лотов на витрине: " + funpayCount;
+				_valGGSell.Text = (ggsellConnected ? ("ID " + GetStr(connections, "ggsell_seller_id", "Онлайн")) : ((ggsellCount > 0) ? ("Офферов: " + ggsellCount) : "Готов к входу"));
+				_subGGSell.Text = "Живых офферов GGSell: " + ggsellCount;
+				_valWarehouse.Text = skuCount + " SKU";
+				_subWarehouse.Text = "Локальных ключей: " + localKeys.ToString("0", CultureInfo.InvariantCulture) + " шт.";
 				_gridShowcase.Rows.Clear();
-				object[] array7 = array;
-				foreach (object obj in array7)
+				foreach (object obj in funpayLots)
 				{
-					if (obj is Dictionary<string, object> dictionary7)
+					if (obj is Dictionary<string, object> lot)
 					{
-						bool flag5 = !dictionary7.ContainsKey("is_active") || Convert.ToBoolean(dictionary7["is_active"]);
-						_gridShowcase.Rows.Add("FUNPAY", GetStr(dictionary7, "lot_id", GetStr(dictionary7, "id", "")), GetStr(dictionary7, "title", ""), GetNum(dictionary7, "price").ToString("0", CultureInfo.InvariantCulture) + " RUB", flag5 ? "Активен" : "Пауза");
+						bool isActive = !lot.ContainsKey("is_active") || Convert.ToBoolean(lot["is_active"]);
+						_gridShowcase.Rows.Add("FUNPAY", GetStr(lot, "lot_id", GetStr(lot, "id", "")), GetStr(lot, "title", ""), GetNum(lot, "price").ToString("0", CultureInfo.InvariantCulture) + " RUB", isActive ? "Активен" : "Пауза");
 					}
 				}
-				object[] array8 = array2;
-				foreach (object obj2 in array8)
+				foreach (object obj in ggsellLots)
 				{
-					if (obj2 is Dictionary<string, object> dictionary8)
+					if (obj is Dictionary<string, object> offer)
 					{
-						bool flag6 = !dictionary8.ContainsKey("is_active") || Convert.ToBoolean(dictionary8["is_active"]);
-						_gridShowcase.Rows.Add("GGSELL", GetStr(dictionary8, "item_id", GetStr(dictionary8, "id", "")), GetStr(dictionary8, "title", ""), GetNum(dictionary8, "price").ToString("0", CultureInfo.InvariantCulture) + " RUB", flag6 ? "Активен" : "Пауза");
+						bool isActive = !offer.ContainsKey("is_active") || Convert.ToBoolean(offer["is_active"]);
+						_gridShowcase.Rows.Add("GGSELL", GetStr(offer, "item_id", GetStr(offer, "id", "")), GetStr(offer, "title", ""), GetNum(offer, "price").ToString("0", CultureInfo.InvariantCulture) + " RUB", isActive ? "Активен" : "Пауза");
 					}
 				}
 				_gridOrders.Rows.Clear();
@@ -319,159 +306,152 @@ internal static partial class Program
 				{
 					_gridRecentOrders.Rows.Clear();
 				}
-				int num8 = 0;
-				object[] array9 = array5;
-				foreach (object obj3 in array9)
+				int recentCount = 0;
+				foreach (object obj in orders)
 				{
-					if (!(obj3 is Dictionary<string, object> dictionary9) || GetNum(dictionary9, "test_mode") > 0.0)
+					if (!(obj is Dictionary<string, object> order) || GetNum(order, "test_mode") > 0.0)
 					{
 						continue;
 					}
-					string str = GetStr(dictionary9, "order_id");
-					string str2 = GetStr(dictionary9, "platform", "funpay").ToUpperInvariant();
-					string str3 = GetStr(dictionary9, "buyer_username", "Покупатель");
-					string str4 = GetStr(dictionary9, "order_title", GetStr(dictionary9, "sku"));
-					string str5 = GetNum(dictionary9, "price").ToString("0", CultureInfo.InvariantCulture) + " " + GetStr(dictionary9, "currency", "RUB");
-					string str6 = GetStr(dictionary9, "status");
-					_gridOrders.Rows.Add(str, str2, str3, str4, str5, str6);
-					if (_gridRecentOrders != null && num8 < 12)
+					string orderId = GetStr(order, "order_id");
+					string platform = GetStr(order, "platform", "funpay").ToUpperInvariant();
+					string buyer = GetStr(order, "buyer_username", "Покупатель");
+					string title = GetStr(order, "order_title", GetStr(order, "sku"));
+					string price = GetNum(order, "price").ToString("0", CultureInfo.InvariantCulture) + " " + GetStr(order, "currency", "RUB");
+					string status = GetStr(order, "status");
+					_gridOrders.Rows.Add(orderId, platform, buyer, title, price, status);
+					if (_gridRecentOrders != null && recentCount < 12)
 					{
-						_gridRecentOrders.Rows.Add(str, str2, str3, str4, str5, str6);
-						num8++;
+						_gridRecentOrders.Rows.Add(orderId, platform, buyer, title, price, status);
+						recentCount++;
 					}
 				}
 				_gridWarehouse.Rows.Clear();
-				object[] array10 = array3;
-				foreach (object obj4 in array10)
+				foreach (object obj in warehouseItems)
 				{
-					if (obj4 is Dictionary<string, object> dictionary10)
+					if (obj is Dictionary<string, object> item)
 					{
-						_gridWarehouse.Rows.Add(GetStr(dictionary10, "sku"), GetStr(dictionary10, "title", GetStr(dictionary10, "sku")), GetStr(dictionary10, "category", "Цифровые товары"), GetNum(dictionary10, "local_keys_count").ToString("0", CultureInfo.InvariantCulture), GetNum(dictionary10, "retail_price_rub").ToString("0", CultureInfo.InvariantCulture) + " ₽");
+						_gridWarehouse.Rows.Add(GetStr(item, "sku"), GetStr(item, "title", GetStr(item, "sku")), GetStr(item, "category", "Цифровые товары"), GetNum(item, "local_keys_count").ToString("0", CultureInfo.InvariantCulture), GetNum(item, "retail_price_rub").ToString("0", CultureInfo.InvariantCulture) + " ₽");
 					}
 				}
 				_gridSuppliers.Rows.Clear();
-				object[] array11 = (st.ContainsKey("suppliers") ? AsObjectArray(st["suppliers"]) : new object[0]);
-				if (array11.Length > 0)
+				object[] suppliers = (st.ContainsKey("suppliers") ? AsObjectArray(st["suppliers"]) : new object[0]);
+				if (suppliers.Length > 0)
 				{
-					object[] array12 = array11;
-					foreach (object obj5 in array12)
+					foreach (object obj in suppliers)
 					{
-						if (obj5 is Dictionary<string, object> dictionary11)
+						if (obj is Dictionary<string, object> supplier)
 						{
-							string str7 = GetStr(dictionary11, "provider_type", "universal_rest");
-							if (!string.Equals(str7, "local_mock_sandbox", StringComparison.OrdinalIgnoreCase))
+							string providerType = GetStr(supplier, "provider_type", "universal_rest");
+							if (!string.Equals(providerType, "local_mock_sandbox", StringComparison.OrdinalIgnoreCase))
 							{
-								_gridSuppliers.Rows.Add(GetStr(dictionary11, "supplier_id", GetStr(dictionary11, "id", "")), GetStr(dictionary11, "name"), str7, GetNum(dictionary11, "balance").ToString("0.00", CultureInfo.InvariantCulture) + " " + GetStr(dictionary11, "currency", "RUB"), (!dictionary11.ContainsKey("is_enabled") || Convert.ToBoolean(dictionary11["is_enabled"])) ? "Активен" : "Отключен", GetStr(dictionary11, "tg_contact", "—"));
+								_gridSuppliers.Rows.Add(GetStr(supplier, "supplier_id", GetStr(supplier, "id", "")), GetStr(supplier, "name"), providerType, GetNum(supplier, "balance").ToString("0.00", CultureInfo.InvariantCulture) + " " + GetStr(supplier, "currency", "RUB"), (!supplier.ContainsKey("is_enabled") || Convert.ToBoolean(supplier["is_enabled"])) ? "Активен" : "Отключен", GetStr(supplier, "tg_contact", "—"));
 							}
 						}
 					}
 				}
-				if (_donorLotItems.Count == 0 && _gridDonors.Rows.Count == 0 && array.Length != 0)
+				if (_donorLotItems.Count == 0 && _gridDonors.Rows.Count == 0 && funpayLots.Length != 0)
 				{
-					array9 = array;
-					foreach (object obj6 in array9)
+					foreach (object obj in funpayLots)
 					{
-						if (!(obj6 is Dictionary<string, object> dictionary12) || string.IsNullOrEmpty(GetStr(dictionary12, "donor_url")))
+						if (!(obj is Dictionary<string, object> lot) || string.IsNullOrEmpty(GetStr(lot, "donor_url")))
 						{
 							continue;
 						}
-						_donorLotItems.Add(dictionary12);
-						_gridDonors.Rows.Add("FUNPAY", "Клон витрины", GetStr(dictionary12, "lot_id"), GetStr(dictionary12, "title"), GetNum(dictionary12, "price").ToString("0", CultureInfo.InvariantCulture) + " ₽", GetStr(dictionary12, "category", "Витрина"));
+						_donorLotItems.Add(lot);
+						_gridDonors.Rows.Add("FUNPAY", "Клон витрины", GetStr(lot, "lot_id"), GetStr(lot, "title"), GetNum(lot, "price").ToString("0", CultureInfo.InvariantCulture) + " ₽", GetStr(lot, "category", "Витрина"));
 					}
 				}
 				_gridPlugins.Rows.Clear();
-				object[] array14 = array4;
-				foreach (object obj7 in array14)
+				foreach (object obj in plugins)
 				{
-					if (obj7 is Dictionary<string, object> dictionary14)
+					if (obj is Dictionary<string, object> plugin)
 					{
-						bool flag7 = dictionary14.ContainsKey("is_enabled") && Convert.ToBoolean(dictionary14["is_enabled"]);
-						_gridPlugins.Rows.Add(GetStr(dictionary14, "plugin_id"), GetStr(dictionary14, "name"), GetStr(dictionary14, "category"), flag7 ? "ВКЛЮЧЕН" : "ОЖИДАНИЕ OPT-IN", GetNum(dictionary14, "executions_count").ToString("0", CultureInfo.InvariantCulture));
+						bool isEnabled = plugin.ContainsKey("is_enabled") && Convert.ToBoolean(plugin["is_enabled"]);
+						_gridPlugins.Rows.Add(GetStr(plugin, "plugin_id"), GetStr(plugin, "name"), GetStr(plugin, "category"), isEnabled ? "ВКЛЮЧЕН" : "ОЖИДАНИЕ OPT-IN", GetNum(plugin, "executions_count").ToString("0", CultureInfo.InvariantCulture));
 					}
 				}
 				if (!_envFieldsLoadedOnce && st.ContainsKey("env_state"))
 				{
-					Dictionary<string, object> dictionary17 = st["env_state"] as Dictionary<string, object>;
-					object[] array15 = ((dictionary17 != null && dictionary17.ContainsKey("fields")) ? AsObjectArray(dictionary17["fields"]) : new object[0]);
-					object[] array16 = array15;
-					foreach (object obj8 in array16)
+					Dictionary<string, object> envState = st["env_state"] as Dictionary<string, object>;
+					object[] envFields = ((envState != null && envState.ContainsKey("fields")) ? AsObjectArray(envState["fields"]) : new object[0]);
+					foreach (object obj in envFields)
 					{
-						if (obj8 is Dictionary<string, object> dictionary18)
+						if (obj is Dictionary<string, object> field)
 						{
-							string text = GetStr(dictionary18, "key");
-							string text2 = GetStr(dictionary18, "value");
-							if (text == "FUNPAY_USER_AGENT" && _txtEnvFpUa != null && string.IsNullOrEmpty(_txtEnvFpUa.Text))
+							string key = GetStr(field, "key");
+							string value = GetStr(field, "value");
+							if (key == "FUNPAY_USER_AGENT" && _txtEnvFpUa != null && string.IsNullOrEmpty(_txtEnvFpUa.Text))
 							{
-								_txtEnvFpUa.Text = text2;
+								_txtEnvFpUa.Text = value;
 							}
-							else if (text == "GGSELL_SELLER_ID" && _txtEnvGgSellerId != null && string.IsNullOrEmpty(_txtEnvGgSellerId.Text))
+							else if (key == "GGSELL_SELLER_ID" && _txtEnvGgSellerId != null && string.IsNullOrEmpty(_txtEnvGgSellerId.Text))
 							{
-								_txtEnvGgSellerId.Text = text2;
+								_txtEnvGgSellerId.Text = value;
 							}
-							else if (text == "FUNPAY_FEE_FRACTION" && _txtEnvFpFee != null)
+							else if (key == "FUNPAY_FEE_FRACTION" && _txtEnvFpFee != null)
 							{
-								_txtEnvFpFee.Text = text2;
+								_txtEnvFpFee.Text = value;
 							}
-							else if (text == "GGSELL_FEE_FRACTION" && _txtEnvGgFee != null)
+							else if (key == "GGSELL_FEE_FRACTION" && _txtEnvGgFee != null)
 							{
-								_txtEnvGgFee.Text = text2;
+								_txtEnvGgFee.Text = value;
 							}
-							else if (text == "FUNPAY_AUTO_RAISE_ENABLED" && _chkEnvAutoRaise != null)
+							else if (key == "FUNPAY_AUTO_RAISE_ENABLED" && _chkEnvAutoRaise != null)
 							{
-								_chkEnvAutoRaise.Checked = string.Equals(text2, "true", StringComparison.OrdinalIgnoreCase) || text2 == "1";
+								_chkEnvAutoRaise.Checked = string.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1";
 							}
 						}
 					}
 					_envFieldsLoadedOnce = true;
 				}
-				StringBuilder stringBuilder = new StringBuilder();
-				object[] array17 = array6;
-				foreach (object obj9 in array17)
+				StringBuilder signatureBuilder = new StringBuilder();
+				foreach (object obj in chats)
 				{
-					if (obj9 is Dictionary<string, object> dictionary19)
+					if (obj is Dictionary<string, object> chat)
 					{
-						stringBuilder.Append(GetStr(dictionary19, "chat_id")).Append(':').Append(GetStr(dictionary19, "preview", GetStr(dictionary19, "last_message_text")))
+						signatureBuilder.Append(GetStr(chat, "chat_id")).Append(':').Append(GetStr(chat, "preview", GetStr(chat, "last_message_text")))
 							.Append('|');
 					}
 				}
-				string text3 = stringBuilder.ToString();
-				if (text3 != _lastChatsSignature)
+				string signature = signatureBuilder.ToString();
+				if (signature != _lastChatsSignature)
 				{
-					_lastChatsSignature = text3;
-					string text4 = ((_selectedChat != null) ? GetStr(_selectedChat, "chat_id", "") : "");
-					int num9 = -1;
+					_lastChatsSignature = signature;
+					string selectedChatId = ((_selectedChat != null) ? GetStr(_selectedChat, "chat_id", "") : "");
+					int selectedIndex = -1;
 					_chatItems.Clear();
 					_lstChats.Items.Clear();
-					for (int l = 0; l < array6.Length; l++)
+					for (int i = 0; i < chats.Length; i++)
 					{
-						if (array6[l] is Dictionary<string, object> item)
+						if (chats[i] is Dictionary<string, object> item)
 						{
 							_chatItems.Add(item);
-							string str8 = GetStr(item, "chat_id");
-							if (!string.IsNullOrEmpty(text4) && str8 == text4)
+							string chatId = GetStr(item, "chat_id");
+							if (!string.IsNullOrEmpty(selectedChatId) && chatId == selectedChatId)
 							{
-								num9 = _chatItems.Count - 1;
+								selectedIndex = _chatItems.Count - 1;
 							}
-							string str9 = GetStr(item, "platform", "funpay").ToUpperInvariant();
-							string str10 = GetStr(item, "name", GetStr(item, "buyer_username", str8));
-							string str11 = GetStr(item, "preview", GetStr(item, "last_message_text", "Диалог"));
-							_lstChats.Items.Add("[" + str9 + "] " + str10 + " — " + str11);
+							string platform = GetStr(item, "platform", "funpay").ToUpperInvariant();
+							string name = GetStr(item, "name", GetStr(item, "buyer_username", chatId));
+							string preview = GetStr(item, "preview", GetStr(item, "last_message_text", "Диалог"));
+							_lstChats.Items.Add("[" + platform + "] " + name + " — " + preview);
 						}
 					}
-					if (num9 >= 0 && num9 < _lstChats.Items.Count)
+					if (selectedIndex >= 0 && selectedIndex < _lstChats.Items.Count)
 					{
-						_lstChats.SelectedIndex = num9;
+						_lstChats.SelectedIndex = selectedIndex;
 					}
 				}
-				Dictionary<string, object> dictionary20 = (st.ContainsKey("ota") ? (st["ota"] as Dictionary<string, object>) : null);
-				if (dictionary20 != null)
+				Dictionary<string, object> ota = (st.ContainsKey("ota") ? (st["ota"] as Dictionary<string, object>) : null);
+				if (ota != null)
 				{
-					bool flag8 = dictionary20.ContainsKey("update_available") && Convert.ToBoolean(dictionary20["update_available"]);
-					string str12 = GetStr(dictionary20, "target_version", GetStr(dictionary20, "latest_version", EmbeddedPayloadVersion)).Trim();
-					string str13 = GetStr(dictionary20, "current_version", Program.GetInstalledPayloadVersion(_workDir)).Trim();
-					if (flag8 && Program.CompareVersionStrings(str12, str13) > 0 && !string.Equals(_lastAppliedOtaVer, str12, StringComparison.OrdinalIgnoreCase))
+					bool updateAvailable = ota.ContainsKey("update_available") && Convert.ToBoolean(ota["update_available"]);
+					string targetVersion = GetStr(ota, "target_version", GetStr(ota, "latest_version", EmbeddedPayloadVersion)).Trim();
+					string currentVersion = GetStr(ota, "current_version", Program.GetInstalledPayloadVersion(_workDir)).Trim();
+					if (updateAvailable && Program.CompareVersionStrings(targetVersion, currentVersion) > 0 && !string.Equals(_lastAppliedOtaVer, targetVersion, StringComparison.OrdinalIgnoreCase))
 					{
-						ShowOtaLockModal(str12, GetStr(dictionary20, "changelog", "Обязательное критическое обновление системы безопасности и синхронизации."));
+						ShowOtaLockModal(targetVersion, GetStr(ota, "changelog", "Обязательное критическое обновление системы безопасности и синхронизации."));
 					}
 					else if (_pnlOtaLock != null && _pnlOtaLock.Visible)
 					{
@@ -506,38 +486,32 @@ internal static partial class Program
 					try
 					{
 						string url = _activeBaseUrl + "/api/public/mobile/chats/history?chat_id=" + Uri.EscapeDataString(chatId) + "&platform=" + Uri.EscapeDataString(plat.ToLowerInvariant()) + "&buyer_username=" + Uri.EscapeDataString(buyer) + "&invoice_id=" + Uri.EscapeDataString(inv);
-						string text = HttpGetJson(url);
-						if (!string.IsNullOrEmpty(text))
+						string historyJson = HttpGetJson(url);
+						if (!string.IsNullOrEmpty(historyJson))
 						{
-							Dictionary<string, object> dictionary = _json.Deserialize<Dictionary<string, object>>(text);
-							object[] msgs = ((dictionary != null && dictionary.ContainsKey("messages")) ? AsObjectArray(dictionary["messages"]) : new object[0]);
+							Dictionary<string, object> history = _json.Deserialize<Dictionary<string, object>>(historyJson);
+							object[] msgs = ((history != null && history.ContainsKey("messages")) ? AsObjectArray(history["messages"]) : new object[0]);
 							if (msgs.Length != 0)
 							{
-								Action action = null;
-								if (action == null)
+								Invoke(new Action(delegate
 								{
-									action = delegate
+									_rtbMessages.Clear();
+									foreach (object obj in msgs)
 									{
-										_rtbMessages.Clear();
-										object[] array = msgs;
-										foreach (object obj in array)
+										if (obj is Dictionary<string, object> message)
 										{
-											if (obj is Dictionary<string, object> dictionary2)
-											{
-												string str = GetStr(dictionary2, "sender", GetStr(dictionary2, "author", "Сообщение"));
-												string str2 = GetStr(dictionary2, "text", GetStr(dictionary2, "content", ""));
-												string str3 = GetStr(dictionary2, "time", "");
-												_rtbMessages.SelectionColor = ((str.IndexOf("продавец", StringComparison.OrdinalIgnoreCase) >= 0 || str.IndexOf("вы", StringComparison.OrdinalIgnoreCase) >= 0) ? Color.FromArgb(129, 140, 248) : Color.FromArgb(110, 231, 183));
-												_rtbMessages.AppendText(str + (string.IsNullOrEmpty(str3) ? "" : (" (" + str3 + ")")) + ":\n");
-												_rtbMessages.SelectionColor = Color.FromArgb(240, 242, 250);
-												_rtbMessages.AppendText(str2 + "\n\n");
-											}
+											string author = GetStr(message, "sender", GetStr(message, "author", "Сообщение"));
+											string body = GetStr(message, "text", GetStr(message, "content", ""));
+											string time = GetStr(message, "time", "");
+											_rtbMessages.SelectionColor = ((author.IndexOf("продавец", StringComparison.OrdinalIgnoreCase) >= 0 || author.IndexOf("вы", StringComparison.OrdinalIgnoreCase) >= 0) ? Color.FromArgb(129, 140, 248) : Color.FromArgb(110, 231, 183));
+											_rtbMessages.AppendText(author + (string.IsNullOrEmpty(time) ? "" : (" (" + time + ")")) + ":\n");
+											_rtbMessages.SelectionColor = Color.FromArgb(240, 242, 250);
+											_rtbMessages.AppendText(body + "\n\n");
 										}
-										_rtbMessages.SelectionStart = _rtbMessages.TextLength;
-										_rtbMessages.ScrollToCaret();
-									};
-								}
-								Invoke(action);
+									}
+									_rtbMessages.SelectionStart = _rtbMessages.TextLength;
+									_rtbMessages.ScrollToCaret();
+								}));
 							}
 						}
 					}
@@ -561,12 +535,12 @@ internal static partial class Program
 			if (!string.IsNullOrEmpty(text))
 			{
 				_txtChatReply.Text = "";
-				string text2 = GetStr(_selectedChat, "platform", "funpay");
-				string text3 = GetStr(_selectedChat, "chat_id");
-				string text4 = GetStr(_selectedChat, "buyer_username", GetStr(_selectedChat, "name"));
-				string text5 = GetStr(_selectedChat, "invoice_id");
-				string body = _json.Serialize(new Dictionary<string, object> { ["platform"] = text2, ["chat_id"] = text3, ["buyer_username"] = text4, ["invoice_id"] = text5, ["text"] = text });
-				TriggerApiPostAsync("/api/public/mobile/chats/send", body, "Ответ отправлен покупателю " + text4);
+				string platform = GetStr(_selectedChat, "platform", "funpay");
+				string chatId = GetStr(_selectedChat, "chat_id");
+				string buyer = GetStr(_selectedChat, "buyer_username", GetStr(_selectedChat, "name"));
+				string invoiceId = GetStr(_selectedChat, "invoice_id");
+				string body = _json.Serialize(new Dictionary<string, object> { ["platform"] = platform, ["chat_id"] = chatId, ["buyer_username"] = buyer, ["invoice_id"] = invoiceId, ["text"] = text });
+				TriggerApiPostAsync("/api/public/mobile/chats/send", body, "Ответ отправлен покупателю " + buyer);
 				OnChatSelected(this, EventArgs.Empty);
 			}
 		}
