@@ -115,11 +115,11 @@ namespace MarketplaceHubClient
                 if (string.IsNullOrWhiteSpace(pythonExe) || !File.Exists(pythonExe)) return false;
 
                 bool noFastCache = string.Equals(Environment.GetEnvironmentVariable("HUB_VERIFY_PIP_BOOTSTRAP"), "1", StringComparison.OrdinalIgnoreCase);
-                string cacheKeySuffix = string.IsNullOrWhiteSpace(workDir) ? "" : Path.Combine(workDir, "deps_installed.cache");
+                string cacheFilePath = string.IsNullOrWhiteSpace(workDir) ? "" : Path.Combine(workDir, "deps_installed.cache");
                 string exeKey = pythonExe + "|" + new FileInfo(pythonExe).Length;
-                if (!noFastCache && !string.IsNullOrEmpty(cacheKeySuffix) && File.Exists(cacheKeySuffix))
+                if (!noFastCache && !string.IsNullOrEmpty(cacheFilePath) && File.Exists(cacheFilePath))
                 {
-                    string cachedKey = (File.ReadAllText(cacheKeySuffix, Encoding.UTF8) ?? "").Trim();
+                    string cachedKey = (File.ReadAllText(cacheFilePath, Encoding.UTF8) ?? "").Trim();
                     if (string.Equals(cachedKey, exeKey, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
@@ -149,9 +149,9 @@ namespace MarketplaceHubClient
                         return false;
                     }
                     bool ok = (p.ExitCode == 0);
-                    if (ok && !string.IsNullOrEmpty(cacheKeySuffix))
+                    if (ok && !string.IsNullOrEmpty(cacheFilePath))
                     {
-                        try { File.WriteAllText(cacheKeySuffix, exeKey, new UTF8Encoding(false)); } catch { }
+                        try { File.WriteAllText(cacheFilePath, exeKey, new UTF8Encoding(false)); } catch { }
                     }
                     return ok;
                 }

@@ -20,15 +20,15 @@ namespace MarketplaceHubClient
 
             string installDir;
             bool extractOnly;
-            bool embeddedPayload;
+            bool clientBuildInfo;
             bool webLauncher;
             bool desktopApp;
             bool smartphoneAppBlocked;
             bool noGuiBootstrap;
-            string autoStartTab;
-            ParseArguments(args, out installDir, out extractOnly, out embeddedPayload, out webLauncher, out desktopApp, out smartphoneAppBlocked, out noGuiBootstrap, out autoStartTab);
+            string forwardedArgs;
+            ParseArguments(args, out installDir, out extractOnly, out clientBuildInfo, out webLauncher, out desktopApp, out smartphoneAppBlocked, out noGuiBootstrap, out forwardedArgs);
 
-            if (embeddedPayload)
+            if (clientBuildInfo)
             {
                 Console.WriteLine("{\"client_build\": true, \"creator_mode\": false, \"embedded_payload\": true, \"version\": \"0.1.6a\", \"banner\": \"MARKETPLACE_HUB_CLIENT_BUILD=1;HUB_CREATOR_MODE=0;VERSION=0.1.6a\"}");
                 return 0;
@@ -123,7 +123,7 @@ namespace MarketplaceHubClient
                 var psi = new ProcessStartInfo
                 {
                     FileName = pythonExe,
-                    Arguments = "-X utf8 \"" + appFile + "\"" + (string.IsNullOrWhiteSpace(autoStartTab) ? "" : " " + autoStartTab),
+                    Arguments = "-X utf8 \"" + appFile + "\"" + (string.IsNullOrWhiteSpace(forwardedArgs) ? "" : " " + forwardedArgs),
                     WorkingDirectory = workDir,
                     UseShellExecute = false
                 };
