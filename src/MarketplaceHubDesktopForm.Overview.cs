@@ -28,9 +28,9 @@ namespace MarketplaceHubClient
             {
                 string[] titles = { "ЧИСТАЯ ПРИБЫЛЬ", "ЛОТЫ НА ВИТРИНЕ", "FUNPAY", "GGSELL", "ЕДИНЫЙ СКЛАД", "ПЛАГИНЫ" };
                 Color[] accents = { Color.FromArgb(16, 185, 129), Color.FromArgb(99, 102, 241), Color.FromArgb(6, 182, 212), Color.FromArgb(168, 85, 247), Color.FromArgb(245, 158, 11), Color.FromArgb(129, 140, 248) };
-                Label[] values = new Label[6];
-                Label[] subs = new Label[6];
-                for (int i = 0; i < 6; i++)
+                Label[] values = new Label[titles.Length];
+                Label[] subs = new Label[titles.Length];
+                for (int i = 0; i < titles.Length; i++)
                 {
                     Panel card = new Panel();
                     card.BackColor = Color.FromArgb(18, 20, 32);
